@@ -14,15 +14,15 @@ public sealed class PluginTests : IDisposable
     private readonly TextWriter _console = Console.Out;
     private readonly StringWriter _out = new StringWriter();
     private readonly List<GameObject> _objects = new List<GameObject>();
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "passivewolves-" + Guid.NewGuid().ToString("N"));
     private readonly string _cfg;
     private GameObject _plugin;
 
     public PluginTests()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "passivewolves-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-        Directory.SetCurrentDirectory(dir);
-        _cfg = Path.Combine(dir, "BepInEx", "config", Plugin.Guid + ".cfg");
+        Directory.CreateDirectory(Path.Combine(_dir, "BepInEx", "config"));
+        Directory.SetCurrentDirectory(_dir);
+        _cfg = Path.Combine(_dir, "BepInEx", "config", Plugin.Guid + ".cfg");
         Console.SetOut(_out);
         Player.m_localPlayer = Make("Player").AddComponent<Player>();
     }
@@ -31,6 +31,7 @@ public sealed class PluginTests : IDisposable
     {
         foreach (GameObject go in _objects) UnityEngine.Object.Destroy(go);
         Console.SetOut(_console);
+        Directory.Delete(_dir, true);
     }
 
     private GameObject Make(string name)
