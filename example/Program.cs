@@ -81,7 +81,7 @@ internal static class Program
         foreach (KeyValuePair<Rect, string> drawn in GUI.Drawn)
         {
             if (drawn.Value.Length > 0) Console.WriteLine(drawn.Value);
-            else Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Calm panel at ({0}, {1}), {2} x {3}:", drawn.Key.x, drawn.Key.y, drawn.Key.width, drawn.Key.height));
+            else Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Calm panel at ({0:0.##}, {1:0.##}), {2} x {3}:", drawn.Key.x, drawn.Key.y, drawn.Key.width, drawn.Key.height));
         }
     }
 
