@@ -16,9 +16,7 @@ namespace BepInEx
     public class BepInPlugin : Attribute
     {
         public string GUID;
-        public string Name;
-        public string Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; }
     }
 
     public class PluginInfo

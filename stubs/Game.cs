@@ -34,7 +34,7 @@ public class Player : Character
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 }
 
 public class Tameable : MonoBehaviour { }

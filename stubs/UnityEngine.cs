@@ -93,7 +93,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in live) if (b != null) Call(b, "Update");
             GUI.Drawn.Clear();
             foreach (MonoBehaviour b in live) if (b != null) Call(b, "OnGUI");
-            KeysDown.Clear();
         }
 
         internal static void Call(MonoBehaviour behaviour, string message)
