@@ -280,7 +280,7 @@ namespace EllaVan.PassiveWolves
             bool vanilla = _vanilla.Value;
             SyncLists();
             ScanCounts.Clear();
-            int healed = 0;
+            int held = 0;
             List<Character> all = Character.GetAllCharacters();
             for (int i = 0; i < all.Count; i++)
             {
@@ -312,7 +312,7 @@ namespace EllaVan.PassiveWolves
                 int have;
                 ScanCounts.TryGetValue(entry.Prefab, out have);
                 ScanCounts[entry.Prefab] = have + 1;
-                healed++;
+                held++;
             }
             Drop.Clear();
             foreach (KeyValuePair<MonsterAI, Entry> pair in Tracked)
@@ -340,10 +340,10 @@ namespace EllaVan.PassiveWolves
             // is being enumerated.
             for (int i = 0; i < Drop.Count; i++) Tracked.Remove(Drop[i]);
             // The panel text is rebuilt only when the total or some per-prefab count has changed.
-            if (_hudTotal != healed || CountsChanged()) RebuildHud();
-            if (announce) Announce(string.Format(T("MsgOn", "Tames: passive now ({0})"), healed));
+            if (_hudTotal != held || CountsChanged()) RebuildHud();
+            if (announce) Announce(string.Format(T("MsgOn", "Tames: passive now ({0})"), held));
             // Converts Stopwatch ticks to milliseconds.
-            RecordPerf((Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency, healed);
+            RecordPerf((Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency, held);
         }
 
         private bool CountsChanged()
