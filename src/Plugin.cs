@@ -42,7 +42,7 @@ namespace EllaVan.PassiveWolves
         /// Keyed by Character, so prefab names are not recomputed for every enemy check.
         /// </summary>
         private static readonly Dictionary<Character, string> NameCache = new Dictionary<Character, string>();
-        private static HarmonyLib.Harmony _harmony;
+        private static Harmony _harmony;
         private ConfigEntry<KeyboardShortcut> _hotkey;
         private ConfigEntry<bool> _startPassive;
         private ConfigEntry<float> _maxDistance;
