@@ -44,9 +44,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component { return gameObject.GetComponent<T>(); }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class GameObject : Object
     {
@@ -119,7 +117,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
